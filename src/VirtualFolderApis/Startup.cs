@@ -1,17 +1,42 @@
+using GALREVAN.FileManagementService.BaseApis;
+using GALREVAN.FileManagementService.Business;
+using GALREVAN.FileManagementService.Entities;
+using GALREVAN.Framework.ApiUtils.Utils;
+using Hangfire;
+using Hangfire.PostgreSql;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.EntityFrameworkCore;
 
 namespace GALREVAN.FileManagementService.VirtualFolderApis
 {
     public class Startup
     {
+        private readonly IConfiguration _configuration;
+
+        public Startup(IConfiguration configuration)
+        {
+            _configuration = configuration;
+        }
+
         // This method gets called by the runtime. Use this method to add services to the container.
         public void ConfigureServices(IServiceCollection services)
         {
+            var connectionString = _configuration.GetConnectionString("Default");
+            services.AddControllers();
+            services.AddApiVersioning().AddMvc();
+            services.AddDbContext<FileManagementDbContext>(options => options.UseNpgsql(connectionString));
+            services.AddMemoryCache();
+            services.AddHangfire(config => config.UsePostgreSqlStorage(options => options.UseNpgsqlConnection(connectionString)));
+            services.AddHangfireServer();
+            services.AddScoped<INodeRepository, NodeRepository>();
+            services.AddScoped<INodeService, NodeService>();
+            services.AddSingleton<IHttpRequestHelper, HttpRequestHelper>();
+            services.AddSingleton<INodeChangedBoastcaster, NodeChangedBoastcaster>();
         }
 
         // This method gets called by the runtime. Use this method to configure the HTTP request pipeline.
@@ -27,10 +52,15 @@ namespace GALREVAN.FileManagementService.VirtualFolderApis
             // endpoints execute.
             app.UseRouting();
 
+            using (var scope = app.ApplicationServices.CreateScope())
+            {
+                scope.ServiceProvider.GetRequiredService<FileManagementDbContext>().Database.EnsureCreated();
+            }
+
             app.UseEndpoints(endpoints =>
             {
-                // Only the root path is mapped here; no controllers are registered in this
-                // pipeline.
+                // The root path answers beside the controllers.
+                endpoints.MapControllers();
                 endpoints.MapGet("/", async context =>
                 {
                     await context.Response.WriteAsync("Hello World!");

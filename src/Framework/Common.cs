@@ -1,0 +1,7 @@
+namespace GALREVAN.Framework.Common
+{
+    public enum CapActionEnum
+    {
+        Updated
+    }
+}

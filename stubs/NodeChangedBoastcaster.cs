@@ -1,0 +1,27 @@
+// Stand-in for the message bus publisher: the real one publishes node changes to the bus that
+// other services subscribe to; with no bus here, each change is written to the log.
+using System;
+using System.Text.Json;
+using System.Threading.Tasks;
+using GALREVAN.Framework.Common;
+using Microsoft.Extensions.Logging;
+
+namespace GALREVAN.FileManagementService.BaseApis
+{
+    public class NodeChangedBoastcaster : INodeChangedBoastcaster
+    {
+        private readonly ILogger<NodeChangedBoastcaster> _logger;
+
+        public NodeChangedBoastcaster(ILogger<NodeChangedBoastcaster> logger)
+        {
+            _logger = logger;
+        }
+
+        public Task BoardcastNodeChanges(Guid applicationId, CapActionEnum action, object node)
+        {
+            _logger.LogInformation("Node {Action} in application {ApplicationId}: {Node}",
+                action, applicationId, JsonSerializer.Serialize(node));
+            return Task.CompletedTask;
+        }
+    }
+}
