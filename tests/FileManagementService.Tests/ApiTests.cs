@@ -71,6 +71,9 @@ namespace GALREVAN.FileManagementService.Tests
             Assert.All(nodes.EnumerateArray(), x => Assert.Equal($"{_app} {_user} 1",
                 $"{x.GetProperty("applicationId")} {x.GetProperty("ownerId")} {x.GetProperty("workContentVersion")}"));
             Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("v1/nodes/many", new[] { new { isFolder = true } })).StatusCode);
+            var other = Guid.NewGuid();
+            client.DefaultRequestHeaders.Add("X-Application-Id", other.ToString());
+            Assert.Equal(other, (await Data(client.PostAsJsonAsync("v1/nodes/many", new[] { new { name = "c" } })))[0].GetProperty("applicationId").GetGuid());
         }
 
         [Fact]
