@@ -118,7 +118,7 @@ namespace GALREVAN.FileManagementService.NodeApis
             var result = await ExecuteFunction(async (user, appId) =>
             {
                 var applicationId = appId ?? user.ApplicationId;
-                var node = await _nodeRepository.FindAsync(applicationId, id);
+                var node = await _nodeRepository.FindAsync(applicationId, id) ?? throw new KeyNotFoundException($"Node {id} not found");
                 node.ACLObject = model;
 
                 var res = await _nodeRepository.UpdatePatchInfoAsync(applicationId, id, node, user.UserId);

@@ -7,6 +7,7 @@ using GALREVAN.FileManagementService.BaseApis;
 using GALREVAN.Framework.ApiUtils.Utils;
 using GALREVAN.Framework.Business;
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Threading.Tasks;
 using GALREVAN.Framework.ApiUtils.Responses;
@@ -59,8 +60,8 @@ namespace GALREVAN.FileManagementService.VirtualFolderApis
             {
                 // Reads the job store directly rather than through the repository, so any job id
                 // in that store can be looked up here, not only reorder jobs.
-                var connection = JobStorage.Current.GetConnection();
-                JobData result = connection.GetJobData(id);
+                using var connection = JobStorage.Current.GetConnection();
+                JobData result = connection.GetJobData(id) ?? throw new KeyNotFoundException($"Job {id} not found");
                 // The current state name of the job is returned as is, with no mapping to a
                 // response model.
                 var status = result.State;

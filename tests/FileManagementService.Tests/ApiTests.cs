@@ -124,6 +124,7 @@ namespace GALREVAN.FileManagementService.Tests
             Assert.Equal(manager, (await Data(client.PutAsJsonAsync($"v1/nodes/{id}/acl", new { managers = new[] { manager } })))
                 .GetProperty("managers")[0].GetGuid());
             await Data(Client(manager).GetAsync($"v1/nodes/{id}/acl"));
+            Assert.Contains("not found", (await Data(client.PutAsJsonAsync($"v1/nodes/{Guid.NewGuid()}/acl", new { managers = new[] { manager } }), HttpStatusCode.BadRequest)).GetString());
         }
 
         [Fact]
@@ -203,7 +204,7 @@ namespace GALREVAN.FileManagementService.Tests
             }
             var nodes = await Data(client.GetAsync($"v1/nodes/{root}/descendents"));
             Assert.Equal(new[] { "a:1", "b:2", "c:3" }, nodes.EnumerateArray().Select(x => $"{x.GetProperty("name")}:{x.GetProperty("order")}"));
-            await Data(client.GetAsync("v1/folders/job/999999999"), HttpStatusCode.BadRequest);
+            Assert.Contains("not found", (await Data(client.GetAsync("v1/folders/job/999999999"), HttpStatusCode.BadRequest)).GetString());
         }
 
         [Fact]
