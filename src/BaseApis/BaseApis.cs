@@ -5,8 +5,8 @@ using GALREVAN.Framework.Common;
 namespace GALREVAN.FileManagementService.BaseApis
 {
     /// <summary>Publishes node changes to the services that subscribe to them.</summary>
-    public interface INodeChangedBoastcaster
+    public interface INodeChangedBroadcaster
     {
-        Task BoardcastNodeChanges(Guid applicationId, CapActionEnum action, object node);
+        Task BroadcastNodeChanges(Guid applicationId, CapActionEnum action, object node);
     }
 }

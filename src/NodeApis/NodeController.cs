@@ -30,10 +30,10 @@ namespace GALREVAN.FileManagementService.NodeApis
         public NodeController(
             INodeService nodeService,
             INodeRepository nodeRepository,
-            INodeChangedBoastcaster nodeChangedBoastcaster,
+            INodeChangedBroadcaster nodeChangedBroadcaster,
             IHttpRequestHelper httpRequestHelper,
             ILogger<NodeController> logger)
-            : base(nodeService, nodeChangedBoastcaster, httpRequestHelper, logger)
+            : base(nodeService, nodeChangedBroadcaster, httpRequestHelper, logger)
         {
             _nodeService = nodeService;
             _nodeRepository = nodeRepository;
@@ -124,7 +124,7 @@ namespace GALREVAN.FileManagementService.NodeApis
                 var res = await _nodeRepository.UpdatePatchInfoAsync(applicationId, id, node, user.UserId);
 
                 var nodeModel = res.AutoMap<NodeEntity, NodeFullResponseModel>();
-                await BoardcastNodeChanges(applicationId, CapActionEnum.Updated, nodeModel);
+                await BroadcastNodeChanges(applicationId, CapActionEnum.Updated, nodeModel);
                 return res.ACLObject;
             });
 

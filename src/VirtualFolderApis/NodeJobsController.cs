@@ -28,8 +28,8 @@ namespace GALREVAN.FileManagementService.VirtualFolderApis
     {
         readonly INodeRepository _nodeRepository;
 
-        public NodeJobsController(INodeService nodeService, INodeRepository nodeRepository, INodeChangedBoastcaster nodeChangedBoastcaster, IHttpRequestHelper httpRequestHelper, ILogger<NodeJobsController> logger)
-            : base(nodeService, nodeChangedBoastcaster, httpRequestHelper, logger)
+        public NodeJobsController(INodeService nodeService, INodeRepository nodeRepository, INodeChangedBroadcaster nodeChangedBroadcaster, IHttpRequestHelper httpRequestHelper, ILogger<NodeJobsController> logger)
+            : base(nodeService, nodeChangedBroadcaster, httpRequestHelper, logger)
         {
             _nodeRepository = nodeRepository;
         }

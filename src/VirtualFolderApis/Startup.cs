@@ -36,7 +36,7 @@ namespace GALREVAN.FileManagementService.VirtualFolderApis
             services.AddScoped<INodeRepository, NodeRepository>();
             services.AddScoped<INodeService, NodeService>();
             services.AddSingleton<IHttpRequestHelper, HttpRequestHelper>();
-            services.AddSingleton<INodeChangedBoastcaster, NodeChangedBoastcaster>();
+            services.AddSingleton<INodeChangedBroadcaster, NodeChangedBroadcaster>();
         }
 
         // This method gets called by the runtime. Use this method to configure the HTTP request pipeline.

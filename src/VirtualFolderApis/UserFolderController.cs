@@ -32,8 +32,8 @@ namespace GALREVAN.FileManagementService.VirtualFolderApis
     public class UserFolderController : NodeControllerBase
     {
         private readonly INodeService _nodeService;
-        public UserFolderController(INodeService nodeService, INodeChangedBoastcaster nodeChangedBoastcaster, IHttpRequestHelper httpRequestHelper,
-            ILogger<UserFolderController> logger) : base(nodeService, nodeChangedBoastcaster, httpRequestHelper, logger)
+        public UserFolderController(INodeService nodeService, INodeChangedBroadcaster nodeChangedBroadcaster, IHttpRequestHelper httpRequestHelper,
+            ILogger<UserFolderController> logger) : base(nodeService, nodeChangedBroadcaster, httpRequestHelper, logger)
         {
             _nodeService = nodeService;
         }

@@ -12,14 +12,14 @@ namespace GALREVAN.FileManagementService.BaseApis.Controllers
 {
     public abstract class NodeControllerBase : ControllerBase
     {
-        private readonly INodeChangedBoastcaster _nodeChangedBoastcaster;
+        private readonly INodeChangedBroadcaster _nodeChangedBroadcaster;
         private readonly IHttpRequestHelper _httpRequestHelper;
         private readonly ILogger _logger;
 
-        protected NodeControllerBase(INodeService nodeService, INodeChangedBoastcaster nodeChangedBoastcaster,
+        protected NodeControllerBase(INodeService nodeService, INodeChangedBroadcaster nodeChangedBroadcaster,
             IHttpRequestHelper httpRequestHelper, ILogger logger)
         {
-            _nodeChangedBoastcaster = nodeChangedBoastcaster;
+            _nodeChangedBroadcaster = nodeChangedBroadcaster;
             _httpRequestHelper = httpRequestHelper;
             _logger = logger;
         }
@@ -45,9 +45,9 @@ namespace GALREVAN.FileManagementService.BaseApis.Controllers
             }
         }
 
-        protected Task BoardcastNodeChanges(Guid applicationId, CapActionEnum action, object node)
+        protected Task BroadcastNodeChanges(Guid applicationId, CapActionEnum action, object node)
         {
-            return _nodeChangedBoastcaster.BoardcastNodeChanges(applicationId, action, node);
+            return _nodeChangedBroadcaster.BroadcastNodeChanges(applicationId, action, node);
         }
     }
 }

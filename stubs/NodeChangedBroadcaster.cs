@@ -8,16 +8,16 @@ using Microsoft.Extensions.Logging;
 
 namespace GALREVAN.FileManagementService.BaseApis
 {
-    public class NodeChangedBoastcaster : INodeChangedBoastcaster
+    public class NodeChangedBroadcaster : INodeChangedBroadcaster
     {
-        private readonly ILogger<NodeChangedBoastcaster> _logger;
+        private readonly ILogger<NodeChangedBroadcaster> _logger;
 
-        public NodeChangedBoastcaster(ILogger<NodeChangedBoastcaster> logger)
+        public NodeChangedBroadcaster(ILogger<NodeChangedBroadcaster> logger)
         {
             _logger = logger;
         }
 
-        public Task BoardcastNodeChanges(Guid applicationId, CapActionEnum action, object node)
+        public Task BroadcastNodeChanges(Guid applicationId, CapActionEnum action, object node)
         {
             _logger.LogInformation("Node {Action} in application {ApplicationId}: {Node}",
                 action, applicationId, JsonSerializer.Serialize(node));
