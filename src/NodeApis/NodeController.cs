@@ -58,8 +58,8 @@ namespace GALREVAN.FileManagementService.NodeApis
         {
             var result = await ExecuteFunction(async (user, appId) =>
             {
-                var descendants = await _nodeService.GetAncestors(appId ?? user.ApplicationId, id);
-                return descendants?.ToList().AutoMap<NodeEntity, SimpleNodeBaseResponseModel>();
+                var ancestors = await _nodeService.GetAncestors(appId ?? user.ApplicationId, id);
+                return ancestors?.ToList().AutoMap<NodeEntity, SimpleNodeBaseResponseModel>();
             });
 
             return await Task.FromResult(result);

@@ -162,8 +162,8 @@ namespace GALREVAN.FileManagementService.VirtualFolderApis
             {
                 var applicationId = appId ?? user.ApplicationId;
                 // includeFile defaults to false when left out of the query.
-                var nodeInstances = await _nodeService.ListLabelsByUserAsync(applicationId, user, includeFile);
-                return nodeInstances.ToList();
+                var labels = await _nodeService.ListLabelsByUserAsync(applicationId, user, includeFile);
+                return labels.ToList();
             });
         }
 
