@@ -43,36 +43,32 @@ namespace GALREVAN.FileManagementService.NodeApis
         [ProducesResponseType(typeof(ResponseList<NodeFullResponseModel>), 200)]
         public async Task<IActionResult> GetDescendents(Guid id)
         {
-            var result = await ExecuteFunction(async (user, appId) =>
+            return await ExecuteFunction(async (user, appId) =>
             {
                 var descendants = await _nodeService.GetDescendants(appId ?? user.ApplicationId, id);
                 return descendants?.ToList().AutoMap<NodeEntity, NodeFullResponseModel>();
             });
-
-            return await Task.FromResult(result);
         }
 
         [HttpGet("{id}/ancestors")]
         [ProducesResponseType(typeof(ResponseList<SimpleNodeBaseResponseModel>), 200)]
         public async Task<IActionResult> GetAncestors(Guid id)
         {
-            var result = await ExecuteFunction(async (user, appId) =>
+            return await ExecuteFunction(async (user, appId) =>
             {
                 var ancestors = await _nodeService.GetAncestors(appId ?? user.ApplicationId, id);
                 return ancestors?.ToList().AutoMap<NodeEntity, SimpleNodeBaseResponseModel>();
             });
-
-            return await Task.FromResult(result);
         }
 
         [HttpPost("many")]
         [ProducesResponseType(typeof(ResponseObject<NodeFullResponseModel>), 200)]
         public async Task<IActionResult> CreateNodes([FromBody] List<CreateNodeRequestModel> models)
         {
-            var result = await ExecuteFunction(async (user, appId) =>
+            return await ExecuteFunction(async (user, appId) =>
             {
                 var applicationId = appId ?? user.ApplicationId;
-                var createNewWorkContentVersion = (models.FirstOrDefault() as NodeBaseRequestModel)?.CreateWorkContentVersion ?? false;
+                var createNewWorkContentVersion = models.FirstOrDefault()?.CreateWorkContentVersion ?? false;
                 var nodes = models.AutoMap<CreateNodeRequestModel, NodeEntity>();
 
                 foreach (var node in nodes)
@@ -92,30 +88,25 @@ namespace GALREVAN.FileManagementService.NodeApis
 
                
 
-                var result = await _nodeService.SaveAsync(
+                return await _nodeService.SaveAsync(
                    applicationId, nodes, createNewWorkContentVersion, user);
-                return result;
             });
-
-            return await Task.FromResult(result);
         }
         [HttpGet("{id}/acl")]
         [ProducesResponseType(typeof(ResponseObject<ACLObject>), 200)]
         public async Task<IActionResult> GetNodeACL(Guid id)
         {
-            var result = await ExecuteFunction(async (user, appId) =>
+            return await ExecuteFunction(async (user, appId) =>
             {
                 var node = await _nodeService.FindAsync(appId ?? user.ApplicationId, id, user);
                 return node.ACLObject;
             });
-
-            return await Task.FromResult(result);
         }
         [HttpPut("{id}/acl")]
         [ProducesResponseType(typeof(ResponseObject<ACLObject>), 200)]
         public async Task<IActionResult> UpdateNodeACL(Guid id, [FromBody] ACLObject model)
         {
-            var result = await ExecuteFunction(async (user, appId) =>
+            return await ExecuteFunction(async (user, appId) =>
             {
                 var applicationId = appId ?? user.ApplicationId;
                 var node = await _nodeRepository.FindAsync(applicationId, id) ?? throw new KeyNotFoundException($"Node {id} not found");
@@ -127,15 +118,13 @@ namespace GALREVAN.FileManagementService.NodeApis
                 await BroadcastNodeChanges(applicationId, CapActionEnum.Updated, nodeModel);
                 return res.ACLObject;
             });
-
-            return await Task.FromResult(result);
         }
 
         [HttpPut("{id}/keywords")]
         [ProducesResponseType(typeof(ResponseObject<List<string>>), 200)]
         public async Task<IActionResult> UpdateKeywords(Guid id, [FromBody] List<string> model)
         {
-            var result = await ExecuteFunction(async (user, appId) =>
+            return await ExecuteFunction(async (user, appId) =>
             {
                 var keywords = string.Join(",", model);
                 var res = await _nodeRepository.SaveKeywordsAsync(appId ?? user.ApplicationId,
@@ -144,8 +133,6 @@ namespace GALREVAN.FileManagementService.NodeApis
 
                 return res.Keywords;
             });
-
-            return await Task.FromResult(result);
         }
     }
 }

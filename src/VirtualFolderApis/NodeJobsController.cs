@@ -64,8 +64,7 @@ namespace GALREVAN.FileManagementService.VirtualFolderApis
                 JobData result = connection.GetJobData(id) ?? throw new KeyNotFoundException($"Job {id} not found");
                 // The current state name of the job is returned as is, with no mapping to a
                 // response model.
-                var status = result.State;
-                return status;
+                return result.State;
             });
         }
 

@@ -180,8 +180,7 @@ namespace GALREVAN.FileManagementService.VirtualFolderApis
         {
             // Keeps the old route answering with file labels included, matching
             // "me/labels?includeFile=true".
-            var result = await GetAllLabelsByUser(true);
-            return result;
+            return await GetAllLabelsByUser(true);
         }
     }
 }
